@@ -59,7 +59,7 @@ namespace CursorShop
                 {
                     foreach (string n in k.GetValueNames())
                     {
-                        object v = k.GetValue(n);
+                        object v = k.GetValue(n, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
                         bool exp = k.GetValueKind(n) == RegistryValueKind.ExpandString;
                         // Each line is name, tab, value, tab, then E for ExpandString or S
                         // otherwise. A null value is written as empty, which makes the restore
